@@ -529,7 +529,7 @@ namespace MelriTra
                 try
                 {
                     await Task.Delay(5000);
-                    var request = WebRequest.CreateHttp(string.Format("https://advertising.example/?language={0}", lang.ToString()));
+                    var request = WebRequest.CreateHttp(string.Format("{0}/?language={1}", Core.advertisingServer, lang.ToString()));
                     var response = await request.GetResponseAsync();
                     using (var streamReader = new StreamReader(response.GetResponseStream()))
                     {
@@ -577,7 +577,7 @@ namespace MelriTra
         {
             return FuncConvert.FromAction(() => FSharpAsync.Start(toAsync(async () =>
             {
-                var request = WebRequest.CreateHttp(string.Format("https://advertising.example/{0}?campaignId={1}&advertismentId={2}", funcName, advertisement.campaignId, advertisement.id));
+                var request = WebRequest.CreateHttp(string.Format("{0}/{1}?campaignId={2}&advertismentId={3}", Core.advertisingServer, funcName, advertisement.campaignId, advertisement.id));
                 using (var response = await request.GetResponseAsync())
                 {
                 }
@@ -604,7 +604,7 @@ namespace MelriTra
                 mediaGuid = video.Item1;
                 thumbnailGuid = video.Item2;
                 mediaFileName = string.Format("{0}.mp4", mediaGuid.ToString());
-                thumbnailFileName = string.Format("{0}.mp4", thumbnailGuid.ToString());
+                thumbnailFileName = string.Format("{0}.png", thumbnailGuid.ToString());
             }
             else
             {
@@ -626,7 +626,7 @@ namespace MelriTra
                 var localPath = download.Item1;
                 if (File.Exists(localPath))
                     continue;
-                var request = WebRequest.CreateHttp(string.Format("https://static.advertising.example/{0}", download.Item2.ToString()));
+                var request = WebRequest.CreateHttp(string.Format("{0}/{1}", Core.advertisingStaticServer, download.Item2.ToString()));
                 var response = await request.GetResponseAsync();
                 // Writing under a temporary name and moving it afterwards means a file under the
                 // final name is always complete. An interrupted download leaves only the temporary
