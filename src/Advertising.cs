@@ -627,13 +627,12 @@ namespace MelriTra
                 if (File.Exists(localPath))
                     continue;
                 var request = WebRequest.CreateHttp(string.Format("{0}/{1}", Core.advertisingStaticServer, download.Item2.ToString()));
-                var response = await request.GetResponseAsync();
                 // Writing under a temporary name and moving it afterwards means a file under the
                 // final name is always complete. An interrupted download leaves only the temporary
                 // file, and File.Create truncates that file on the next attempt.
-                var fs = File.Create(localPath + ".downloading");
-                await response.GetResponseStream().CopyToAsync(fs);
-                fs.Close();
+                using (var response = await request.GetResponseAsync())
+                using (var fs = File.Create(localPath + ".downloading"))
+                    await response.GetResponseStream().CopyToAsync(fs);
                 // another download may have saved the file meanwhile; replace it with this one
                 if (File.Exists(localPath))
                     File.Delete(localPath);
