@@ -541,12 +541,12 @@ namespace MelriTra
                         // advert is ever chosen.
                         var chooseWeightSum =
                             advertismentList.advertisments
-                                .Where(a => !(a.chooseWeight == 0.0))
+                                .Where(a => a.chooseWeight != 0.0)
                                 .Sum(a => a.chooseWeight);
                         // turn weights into values between 0 and 1
                         var selectorList = new List<Tuple<double, Advertisment>>();
                         var acu = 0.0;
-                        foreach (var a in advertismentList.advertisments.Where(a => !(a.chooseWeight == 0.0)))
+                        foreach (var a in advertismentList.advertisments.Where(a => a.chooseWeight != 0.0))
                         {
                             // Each entry holds its cumulative upper bound. For example, weights 2,
                             // 0 and 6 give a sum of 8 and the entries (0.25, first) and (1.0,
